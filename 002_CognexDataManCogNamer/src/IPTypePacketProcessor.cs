@@ -1,0 +1,95 @@
+using System;
+using System.Net;
+using System.Threading;
+
+namespace Cognex.DataMan.CogNamer
+{
+    /// <summary>
+    /// Helper packet processor for sending a command packet and receiving the response packet.
+    /// Matching is based on IP address.
+    /// </summary>
+    public partial class IPTypePacketProcessor : IPacketProcessor
+    {
+        /// <summary>
+        /// Deadline in Environment.TickCount milliseconds, fixed at construction; e.g. TickCount
+        /// 1000 and timeout 500 give 1500.
+        /// </summary>
+        private readonly int _expiresAt;
+        private readonly CommandType _commandType;
+        private readonly IPAddress _targetIPAddress;
+        private readonly int _timeout;
+        private ManualResetEvent _processorCompletedEvent;
+        private PacketInfo _packetInfo;
+
+        /// <summary>
+        /// Default constructor.
+        /// </summary>
+        /// <param name="commandType">Command type</param>
+        /// <param name="targetIPAddress">Target IP address to match for</param>
+        /// <param name="timeout">Response timeout, in ms</param>
+        public IPTypePacketProcessor(CommandType commandType, IPAddress targetIPAddress, int timeout)
+        {
+            _timeout = timeout;
+            // TickCount wraps about every 24.9 days, so a sum near int.MaxValue can overflow
+            // negative and expire the processor at once.
+            _expiresAt = Environment.TickCount + timeout;
+            _commandType = commandType;
+            _targetIPAddress = targetIPAddress;
+            _processorCompletedEvent = new ManualResetEvent(false);
+        }
+
+        public CommandType CommandType => _commandType;
+
+        public IPAddress IPAddress => _targetIPAddress;
+
+        public int Timeout => _timeout;
+
+        /// <summary>
+        /// <see cref="IPacketProcessor.ProcessResponsePacket"/>
+        /// </summary>
+        public bool ProcessResponsePacket(PacketInfo packetInfo)
+        {
+            // Response must be to this command and come from the target IP; IPAddress.Equals
+            // compares address family and bytes, not object identity.
+            if (packetInfo.Packet.IsResponsePacketTo(_commandType) &&
+                packetInfo.Packet.ExtractIPAddress().Equals(_targetIPAddress))
+            {
+                // Assigned before Set so GetResponsePacket, released by the event, reads the
+                // packet.
+                _packetInfo = packetInfo;
+                _processorCompletedEvent.Set();
+                return true;
+            }
+            return false;
+        }
+
+        /// <summary>
+        /// <see cref="IPacketProcessor.IsCompleted"/>
+        /// </summary>
+        public bool IsCompleted()
+        {
+            // Non-blocking poll; the event is manual-reset, so once matched every later call
+            // returns true.
+            return _processorCompletedEvent.WaitOne(0, false);
+        }
+
+        /// <summary>
+        /// <see cref="IPacketProcessor.IsExpired"/>
+        /// </summary>
+        public bool IsExpired()
+        {
+            return (_expiresAt < Environment.TickCount);
+        }
+
+        /// <summary>
+        /// <see cref="IPacketProcessor.GetResponsePacket"/>
+        /// </summary>
+        public PacketInfo GetResponsePacket()
+        {
+            // Blocks up to _timeout ms from this call; returns null if nothing matched in that
+            // time.
+            _processorCompletedEvent.WaitOne(_timeout, false);
+            return _packetInfo;
+        }
+    }
+}
