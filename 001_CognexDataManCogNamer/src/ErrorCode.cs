@@ -15,5 +15,6 @@ namespace Cognex.DataMan.CogNamer
     InvalidInputData,
     CommandOnlySupportedAtBootup,
     NonExistantRecord, 
+    Timeout
   }
 }

@@ -233,7 +233,7 @@ namespace Cognex.DataMan.CogNamer
                                             targetDeviceIP,
                                             requestBroadcastResponse));
 
-                var result = SendPacketAndWaitResponse(packet, targetDeviceIP, CommandType.Reset, targetDeviceMac, 1000);
+                var result = SendPacketAndWaitResponse(packet, targetDeviceIP, CommandType.FactoryReset, targetDeviceMac, 1000);
                 if(result != null)
                 {
                     _logger.Debug(string.Format("Received response to unicast {0} packet sent to {1}. Error = {2}",
@@ -246,7 +246,7 @@ namespace Cognex.DataMan.CogNamer
             _logger.Warning(string.Format("No response to unicast {0} packet sent to {1}.",
                                           packet.Command,
                                           targetDeviceIP));
-            return CreatePacketInfo(CommandType.Reset, ErrorCode.Timeout);
+            return CreatePacketInfo(CommandType.FactoryReset, ErrorCode.Timeout);
         }
 
         public PacketInfo SendUnicastIdentifyPacket(
@@ -440,7 +440,7 @@ namespace Cognex.DataMan.CogNamer
             bool requestBroadcastResponse = false)
         {
             if (_running == 0)
-                return CreatePacketInfo(CommandType.Reset, ErrorCode.Timeout);
+                return CreatePacketInfo(CommandType.FactoryReset, ErrorCode.Timeout);
 
             var packet = CreateFactoryResetPacket(targetDeviceMac, userName, password, requestBroadcastResponse);
 
@@ -452,7 +452,7 @@ namespace Cognex.DataMan.CogNamer
                               limitedBroadcast ? "limited" : "logical",
                               targetDeviceMac);
 
-                var result = BroadcastPacketAndWaitResponse(packet, networkInterface, limitedBroadcast, CommandType.Reset, targetDeviceMac, 1000);
+                var result = BroadcastPacketAndWaitResponse(packet, networkInterface, limitedBroadcast, CommandType.FactoryReset, targetDeviceMac, 1000);
                 if(result != null)
                 {
                     _logger.Debug(string.Format("Received response to broadcast {0} packet sent via {1}. Error = {2}",
@@ -466,7 +466,7 @@ namespace Cognex.DataMan.CogNamer
                                           packet.Command,
                                           networkInterface.Name,
                                           targetDeviceMac));
-            return CreatePacketInfo(CommandType.Reset, ErrorCode.Timeout);
+            return CreatePacketInfo(CommandType.FactoryReset, ErrorCode.Timeout);
         }
 
         public PacketInfo BroadcastIdentifyPacket(
@@ -595,7 +595,7 @@ namespace Cognex.DataMan.CogNamer
             var response = new CogNamerPacket(originalPacketInfo.Packet.Command, FlagType.Response, responseErrorCode);
             response.AddRecord(new MacAddressRecord(originalPacketInfo.SourceInterface.MacAddress));
             
-            if (originalPacketInfo.Packet.Flags.HasFlag(FlagType.ResponseBroadcast))
+            if (originalPacketInfo.Packet.Flags.HasFlag(FlagType.Broadcast))
             {
                 return _socketLayer.BroadcastPacketOnPhysicalSubnet(response, originalPacketInfo.SourceInterface);
             }
@@ -617,7 +617,7 @@ namespace Cognex.DataMan.CogNamer
                         return _socketLayer.BroadcastPacketOnLogicalSubnet(
                             response,
                             originalPacketInfo.SourceInterface);
-                    case AddressingType.LimitedBroadcast:
+                    case AddressingType.PhysicalBroadcast:
                         return _socketLayer.BroadcastPacketOnPhysicalSubnet(
                             response,
                             originalPacketInfo.SourceInterface);
@@ -704,7 +704,7 @@ namespace Cognex.DataMan.CogNamer
 
         private CogNamerPacket CreateFlashPacket(PhysicalAddress targetDeviceMac, bool requestBroadcastResponse)
         {
-            var packet = new CogNamerPacket(CommandType.Flash, requestBroadcastResponse ? FlagType.ResponseBroadcast : FlagType.None, ErrorCode.Success);
+            var packet = new CogNamerPacket(CommandType.Flash, requestBroadcastResponse ? FlagType.Broadcast : FlagType.None, ErrorCode.Success);
             packet.AddRecord(new MacAddressRecord(targetDeviceMac));
 
             return packet;
@@ -723,7 +723,7 @@ namespace Cognex.DataMan.CogNamer
             string password,
             bool requestBroadcastResponse)
         {
-            var packet = new CogNamerPacket(CommandType.IPAssign, requestBroadcastResponse ? FlagType.ResponseBroadcast : FlagType.None, ErrorCode.Success);
+            var packet = new CogNamerPacket(CommandType.IPAssign, requestBroadcastResponse ? FlagType.Broadcast : FlagType.None, ErrorCode.Success);
             packet.AddRecord(new MacAddressRecord(targetDeviceMac));
             packet.AddRecord(new HostNameRecord(hostName));
             
@@ -748,7 +748,7 @@ namespace Cognex.DataMan.CogNamer
 
         private CogNamerPacket CreateRestartPacket(PhysicalAddress targetDeviceMac, string userName, string password, bool requestBroadcastResponse)
         {
-            var packet = new CogNamerPacket(CommandType.Restart, requestBroadcastResponse ? FlagType.ResponseBroadcast : FlagType.None, ErrorCode.Success);
+            var packet = new CogNamerPacket(CommandType.Restart, requestBroadcastResponse ? FlagType.Broadcast : FlagType.None, ErrorCode.Success);
             packet.AddRecord(new MacAddressRecord(targetDeviceMac));
 
             if (!string.IsNullOrEmpty(userName))
@@ -760,7 +760,7 @@ namespace Cognex.DataMan.CogNamer
 
         private CogNamerPacket CreateFactoryResetPacket(PhysicalAddress targetDeviceMac, string userName, string password, bool requestBroadcastResponse)
         {
-            var packet = new CogNamerPacket(CommandType.Reset, requestBroadcastResponse ? FlagType.ResponseBroadcast : FlagType.None, ErrorCode.Success);
+            var packet = new CogNamerPacket(CommandType.FactoryReset, requestBroadcastResponse ? FlagType.Broadcast : FlagType.None, ErrorCode.Success);
             packet.AddRecord(new MacAddressRecord(targetDeviceMac));
 
             if (!string.IsNullOrEmpty(userName))
@@ -772,7 +772,7 @@ namespace Cognex.DataMan.CogNamer
 
         private CogNamerPacket CreateIdentifyPacket(KnownSystemsList knownSystems, bool requestBroadcastResponse)
         {
-            var packet = new CogNamerPacket(CommandType.Identify, requestBroadcastResponse ? FlagType.ResponseBroadcast : FlagType.None, ErrorCode.Success);
+            var packet = new CogNamerPacket(CommandType.Identify, requestBroadcastResponse ? FlagType.Broadcast : FlagType.None, ErrorCode.Success);
             if (knownSystems != null) //In case we want to do a blind Identify without known systems
             {
                 packet.AddRecord(new KnownSystemsRecord(knownSystems));

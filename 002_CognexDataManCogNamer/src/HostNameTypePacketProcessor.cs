@@ -43,6 +43,8 @@ namespace Cognex.DataMan.CogNamer
 
         public int Timeout => _timeout;
 
+        public string Description => $"Response to {_commandType} from host {_targetHostName}";
+
         /// <summary>
         /// <see cref="IPacketProcessor.ProcessResponsePacket"/>
         /// </summary>

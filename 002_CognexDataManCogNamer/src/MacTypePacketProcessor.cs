@@ -44,6 +44,8 @@ namespace Cognex.DataMan.CogNamer
 
         public int Timeout => _timeout;
 
+        public string Description => $"Response to {_commandType} from MAC {_targetDeviceMac}";
+
         /// <summary>
         /// <see cref="IPacketProcessor.ProcessResponsePacket"/>
         /// </summary>

@@ -539,10 +539,10 @@ namespace Cognex.DataMan.CogNamer
 		private static AddressingType GetAddressingType(IPAddress targetIP)
         {
             if (targetIP.Equals(IPAddress.None))
-                return AddressingType.Unknown;
+                return AddressingType.PhysicalBroadcast;
 
             if (targetIP.GetAddressBytes().Any(p => p == 0xff))
-                return AddressingType.Broadcast;
+                return AddressingType.LogicalBroadcast;
             
             return AddressingType.Unicast;
         }
