@@ -876,9 +876,11 @@ namespace Cognex.DataMan.CogNamer
             var packetInfo = args.PacketInfo;
             LogPacket(packetInfo);
 
+            // An answer's MAC record names the device that answered, not this one.
             if (packetInfo.AddressingType != AddressingType.Unicast
                 && packetInfo.Packet.Command != CommandType.Bootup
-                && packetInfo.Packet.Command != CommandType.Hello)
+                && packetInfo.Packet.Command != CommandType.Hello
+                && !packetInfo.Packet.Flags.HasFlag(FlagType.Response))
             {
                 var targetDeviceMac = packetInfo.Packet.ExtractMacAddress();
                 if (!targetDeviceMac.Equals(PhysicalAddress.None)
