@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -208,19 +207,7 @@ namespace DeviceDiscovery.Tests
       Assert.True(exitCode == 0, $"ip {arguments}: {output}");
     }
 
-    private static bool WaitForChange(List<NetworkInterfacesChangedEventArgs> changes, Func<NetworkInterfacesChangedEventArgs, bool> match)
-    {
-      var watch = Stopwatch.StartNew();
-      while (watch.ElapsedMilliseconds < 20000)
-      {
-        lock (changes)
-        {
-          if (changes.Any(match))
-            return true;
-        }
-        Thread.Sleep(100);
-      }
-      return false;
-    }
+    private static bool WaitForChange(List<NetworkInterfacesChangedEventArgs> changes, Func<NetworkInterfacesChangedEventArgs, bool> match) =>
+      TestHosts.Poll(() => { lock (changes) return changes.Any(match); }, 20000);
   }
 }

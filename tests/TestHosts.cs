@@ -73,18 +73,22 @@ namespace DeviceDiscovery.Tests
     /// <summary>Waits for a packet that arrives through PacketArrived after the first <paramref name="skip"/> packets.</summary>
     public PacketInfo WaitFor(Func<PacketInfo, bool> match, int skip, int timeout = 5000)
     {
+      PacketInfo found = null;
+      Poll(() => { lock (_arrived) return (found = _arrived.Skip(skip).FirstOrDefault(match)) != null; }, timeout);
+      return found;
+    }
+
+    /// <summary>Checks a condition until it holds or the timeout passes; returns whether it held.</summary>
+    public static bool Poll(Func<bool> condition, int timeout)
+    {
       var watch = Stopwatch.StartNew();
-      while (watch.ElapsedMilliseconds < timeout)
+      while (!condition())
       {
-        lock (_arrived)
-        {
-          var found = _arrived.Skip(skip).FirstOrDefault(match);
-          if (found != null)
-            return found;
-        }
+        if (watch.ElapsedMilliseconds > timeout)
+          return false;
         Thread.Sleep(20);
       }
-      return null;
+      return true;
     }
 
     public void Dispose()
