@@ -1,7 +1,6 @@
 using System;
 using System.Net;
 using System.Net.NetworkInformation;
-using System.Threading;
 using Cognex.DataMan.CogNamer;
 using Xunit;
 
@@ -60,18 +59,22 @@ namespace DeviceDiscovery.Tests
     public void ExpiredProcessorIsUnregisteredAndTakesNothing(string kind, PacketInfo _, PacketInfo answer)
     {
       var manager = new PacketProcessorManager();
+      // As the server retries: each try's processor has expired once its wait has ended, so the
+      // answer goes to the last try.
+      for (int i = 0; i < 10; i++)
+      {
+        var expired = Create(manager, kind, 20);
+        manager.RegisterPacketProcessor(expired);
+        Assert.Null(expired.GetResponsePacket());
+        Assert.True(expired.IsExpired());
+      }
       var waiting = Create(manager, kind, 60000);
-      var expired = Create(manager, kind, 1);
-      manager.RegisterPacketProcessor(expired);
       manager.RegisterPacketProcessor(waiting);
-      Thread.Sleep(50);
 
-      Assert.True(expired.IsExpired());
       manager.UnregisterExpiredPacketProcessors();
       Assert.Equal(new[] { waiting }, manager.PacketProcessorList);
       Assert.True(manager.RunPacketProcessors(answer));
       Assert.Same(answer, waiting.GetResponsePacket());
-      Assert.Null(expired.GetResponsePacket());
     }
   }
 }

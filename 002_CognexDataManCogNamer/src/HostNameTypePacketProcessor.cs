@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Threading;
 
 namespace Cognex.DataMan.CogNamer
@@ -10,10 +11,10 @@ namespace Cognex.DataMan.CogNamer
     public partial class HostNameTypePacketProcessor : IPacketProcessor
     {
         /// <summary>
-        /// Deadline in Environment.TickCount milliseconds, fixed once at construction, so the
-        /// timeout counts from creation rather than from registration or sending.
+        /// Deadline as a Stopwatch timestamp, fixed once at construction, so the timeout counts
+        /// from creation rather than from registration or sending.
         /// </summary>
-        private readonly int _expiresAt;
+        private readonly long _expiresAt;
         private readonly CommandType _commandType;
         private readonly string _targetHostName;
         private readonly int _timeout;
@@ -29,9 +30,9 @@ namespace Cognex.DataMan.CogNamer
         public HostNameTypePacketProcessor(CommandType commandType, string targetHostName, int timeout)
         {
             _timeout = timeout;
-            // TickCount wraps about every 24.9 days; a deadline computed near the wrap can
-            // overflow negative and make IsExpired true at once.
-            _expiresAt = Environment.TickCount + timeout;
+            // Environment.TickCount advances in steps of several milliseconds, so it could still be
+            // short of the deadline after GetResponsePacket has waited the timeout.
+            _expiresAt = Stopwatch.GetTimestamp() + timeout * Stopwatch.Frequency / 1000;
             _commandType = commandType;
             _targetHostName = targetHostName;
             _processorCompletedEvent = new ManualResetEvent(false);
@@ -79,7 +80,7 @@ namespace Cognex.DataMan.CogNamer
         /// </summary>
         public bool IsExpired()
         {
-            return (_expiresAt < Environment.TickCount);
+            return (_expiresAt < Stopwatch.GetTimestamp());
         }
 
         /// <summary>

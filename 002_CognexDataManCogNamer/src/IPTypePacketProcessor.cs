@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Net;
 using System.Threading;
 
@@ -11,10 +12,9 @@ namespace Cognex.DataMan.CogNamer
     public partial class IPTypePacketProcessor : IPacketProcessor
     {
         /// <summary>
-        /// Deadline in Environment.TickCount milliseconds, fixed at construction; e.g. TickCount
-        /// 1000 and timeout 500 give 1500.
+        /// Deadline as a Stopwatch timestamp, fixed at construction.
         /// </summary>
-        private readonly int _expiresAt;
+        private readonly long _expiresAt;
         private readonly CommandType _commandType;
         private readonly IPAddress _targetIPAddress;
         private readonly int _timeout;
@@ -30,9 +30,9 @@ namespace Cognex.DataMan.CogNamer
         public IPTypePacketProcessor(CommandType commandType, IPAddress targetIPAddress, int timeout)
         {
             _timeout = timeout;
-            // TickCount wraps about every 24.9 days, so a sum near int.MaxValue can overflow
-            // negative and expire the processor at once.
-            _expiresAt = Environment.TickCount + timeout;
+            // Environment.TickCount advances in steps of several milliseconds, so it could still be
+            // short of the deadline after GetResponsePacket has waited the timeout.
+            _expiresAt = Stopwatch.GetTimestamp() + timeout * Stopwatch.Frequency / 1000;
             _commandType = commandType;
             _targetIPAddress = targetIPAddress;
             _processorCompletedEvent = new ManualResetEvent(false);
@@ -80,7 +80,7 @@ namespace Cognex.DataMan.CogNamer
         /// </summary>
         public bool IsExpired()
         {
-            return (_expiresAt < Environment.TickCount);
+            return (_expiresAt < Stopwatch.GetTimestamp());
         }
 
         /// <summary>

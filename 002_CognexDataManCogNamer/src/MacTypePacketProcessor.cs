@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Net.NetworkInformation;
 using System.Threading;
 
@@ -11,10 +12,10 @@ namespace Cognex.DataMan.CogNamer
     public partial class MacTypePacketProcessor : IPacketProcessor
     {
         /// <summary>
-        /// Deadline in Environment.TickCount milliseconds, taken when the processor is built, not
-        /// when its command is sent.
+        /// Deadline as a Stopwatch timestamp, taken when the processor is built, not when its
+        /// command is sent.
         /// </summary>
-        private readonly int _expiresAt;
+        private readonly long _expiresAt;
         private readonly CommandType _commandType;
         private readonly PhysicalAddress _targetDeviceMac;
         private readonly int _timeout;
@@ -30,9 +31,9 @@ namespace Cognex.DataMan.CogNamer
         public MacTypePacketProcessor(CommandType commandType, PhysicalAddress targetDeviceMac, int timeout)
         {
             _timeout = timeout;
-            // TickCount wraps about every 24.9 days; an overflowing sum yields a negative deadline
-            // that counts as expired immediately.
-            _expiresAt = Environment.TickCount + timeout;
+            // Environment.TickCount advances in steps of several milliseconds, so it could still be
+            // short of the deadline after GetResponsePacket has waited the timeout.
+            _expiresAt = Stopwatch.GetTimestamp() + timeout * Stopwatch.Frequency / 1000;
             _commandType = commandType;
             _targetDeviceMac = targetDeviceMac;
             _processorCompletedEvent = new ManualResetEvent(false);
@@ -79,7 +80,7 @@ namespace Cognex.DataMan.CogNamer
         /// </summary>
         public bool IsExpired()
         {
-            return (_expiresAt < Environment.TickCount);
+            return (_expiresAt < Stopwatch.GetTimestamp());
         }
 
         /// <summary>
