@@ -256,15 +256,16 @@ namespace Cognex.DataMan.CogNamer
             bool requestBroadcastResponse = false)
         {
             IPacketProcessor responsePacketProcessor = null;
-            if(waitForResponse)
-            {
-                responsePacketProcessor = _packetProcessorManager.CreateIPTypePacketProcessor(CommandType.Hello, targetDeviceIP, 1000);
-                _packetProcessorManager.RegisterPacketProcessor(responsePacketProcessor);
-            }
             var packet = CreateIdentifyPacket(knownSystems, requestBroadcastResponse);
 
             for(int i = 0; i < _retryNumber; ++i)
             {
+                // A processor expires one timeout after it is made, so each try waits with its own.
+                if(waitForResponse)
+                {
+                    responsePacketProcessor = _packetProcessorManager.CreateIPTypePacketProcessor(CommandType.Hello, targetDeviceIP, 1000);
+                    _packetProcessorManager.RegisterPacketProcessor(responsePacketProcessor);
+                }
                 _logger.Debug(string.Format("Sending unicast {0} packet to {1}, requestBroadcastResponse = {2}",
                                             packet.Command,
                                             targetDeviceIP,
@@ -485,21 +486,26 @@ namespace Cognex.DataMan.CogNamer
             IPacketProcessor responsePacketProcessor = null;
 
             if (physicalAddress != null)
-            {
                 packet.AddRecord(new MacAddressRecord(physicalAddress));
-                responsePacketProcessor = _packetProcessorManager.CreateMacTypePacketProcessor(CommandType.Hello, physicalAddress, 1000);
-                _packetProcessorManager.RegisterPacketProcessor(responsePacketProcessor);
-            }
 
             if (hostName != null)
-            {
                 packet.AddRecord(new HostNameRecord(hostName));
-                responsePacketProcessor = _packetProcessorManager.CreateHostNameTypePacketProcessor(CommandType.Hello, hostName, 1000);
-                _packetProcessorManager.RegisterPacketProcessor(responsePacketProcessor);
-            }
 
             for(int i = 0; i < _retryNumber; ++i)
             {
+                // A processor expires one timeout after it is made, so each try waits with its own.
+                if (physicalAddress != null)
+                {
+                    responsePacketProcessor = _packetProcessorManager.CreateMacTypePacketProcessor(CommandType.Hello, physicalAddress, 1000);
+                    _packetProcessorManager.RegisterPacketProcessor(responsePacketProcessor);
+                }
+
+                if (hostName != null)
+                {
+                    responsePacketProcessor = _packetProcessorManager.CreateHostNameTypePacketProcessor(CommandType.Hello, hostName, 1000);
+                    _packetProcessorManager.RegisterPacketProcessor(responsePacketProcessor);
+                }
+
                 _logger.Debug("Broadcasting {0} packet via {1} using {2} broadcast.",
                               packet.Command,
                               networkInterface.Name,
