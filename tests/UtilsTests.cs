@@ -1,6 +1,5 @@
 using System.IO;
 using System.Net;
-using System.Threading;
 using Cognex.DataMan.CogNamer;
 using Xunit;
 
@@ -50,9 +49,7 @@ namespace DeviceDiscovery.Tests
       var marker = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
       CommandExecutionUtils.RunProcessAsync("/bin/sh", $"-c \"touch {marker}\"");
 
-      for (int i = 0; i < 100 && !File.Exists(marker); i++)
-        Thread.Sleep(50);
-      Assert.True(File.Exists(marker));
+      Assert.True(TestHosts.Poll(() => File.Exists(marker), 5000));
       File.Delete(marker);
     }
   }
