@@ -43,12 +43,14 @@ namespace DeviceDiscovery.Tests
     [InlineData("unicast")]
     [InlineData("mac")]
     [InlineData("host")]
+    [InlineData("mac and host")]
     public void IdentifyReturnsTheHelloOfTheExample(string by)
     {
       var hello = by switch
       {
         "unicast" => _hosts.Server.SendUnicastIdentifyPacket(_hosts.ExampleAddress, null, waitForResponse: true),
         "mac" => _hosts.Server.BroadcastIdentifyPacket(_hosts.Interface, false, null, _hosts.ExampleMac),
+        "mac and host" => _hosts.Server.BroadcastIdentifyPacket(_hosts.Interface, false, null, _hosts.ExampleMac, _hosts.ExampleHostName),
         _ => _hosts.Server.BroadcastIdentifyPacket(_hosts.Interface, false, null, hostName: _hosts.ExampleHostName),
       };
 

@@ -494,13 +494,13 @@ namespace Cognex.DataMan.CogNamer
             for(int i = 0; i < _retryNumber; ++i)
             {
                 // A processor expires one timeout after it is made, so each try waits with its own.
+                // Given both, the MAC one alone is registered: the MAC names one device.
                 if (physicalAddress != null)
                 {
                     responsePacketProcessor = _packetProcessorManager.CreateMacTypePacketProcessor(CommandType.Hello, physicalAddress, 1000);
                     _packetProcessorManager.RegisterPacketProcessor(responsePacketProcessor);
                 }
-
-                if (hostName != null)
+                else if (hostName != null)
                 {
                     responsePacketProcessor = _packetProcessorManager.CreateHostNameTypePacketProcessor(CommandType.Hello, hostName, 1000);
                     _packetProcessorManager.RegisterPacketProcessor(responsePacketProcessor);

@@ -192,7 +192,7 @@ namespace Cognex.DataMan.CogNamer
         /// <param name="limitedBroadcast">Send limited broadcast if true, directed broadcast if false</param>
         /// <param name="knownSystems">List of known systems</param>
         /// <param name="physicalAddress">Physical address; pass null of no check is to be made</param>
-        /// <param name="hostName">Host name; pass null of no check is to be made</param>
+        /// <param name="hostName">Host name; pass null of no check is to be made; with a physical address, the answer is matched by the physical address</param>
         /// <param name="requestBroadcastResponse">Response should be broadcast on network</param>
         /// <returns>Response packet info</returns>
         PacketInfo BroadcastIdentifyPacket(NetworkInterfaceInfo networkInterface, bool limitedBroadcast,
