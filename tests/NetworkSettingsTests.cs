@@ -45,7 +45,8 @@ namespace DeviceDiscovery.Tests
     {
       if (path == Dhcpcd)
         Write(path, "hostname", "option rapid_commit", "",
-              dhcp ? "interface eth1" : "interface eth0", "static ip_address=198.51.100.1/24", "");
+              dhcp ? "interface eth1" : "interface eth0", "static ip_address=198.51.100.1/24", "",
+              "interface wlan0", "static ip_address=192.0.2.9/24", "", "nohook lookup-hostname");
       else if (path == Ifupdown)
         Write(path, "auto lo", "iface lo inet loopback", "",
               dhcp ? "iface eth0 inet dhcp" : "iface eth0 inet static", "\taddress 198.51.100.1", "\tnetmask 255.255.255.0", "",
@@ -91,6 +92,30 @@ namespace DeviceDiscovery.Tests
       Assert.Equal(new[] { "198.51.100.30", "255.255.255.0", "198.51.100.254" }, new[] { eth0.IpAddress, eth0.SubnetMask, eth0.DefaultGateway }.Select(p => p.ToString()));
       if (path != Dhcpcd)
         Assert.Equal("192.0.2.9", Definition(Create(path), "eth1").IpAddress.ToString());
+      else
+        Assert.Contains("interface wlan0\nstatic ip_address=192.0.2.9/24\n\nnohook lookup-hostname\n", File.ReadAllText(path));
+    }
+
+    [Theory]
+    [InlineData(Dhcpcd)]
+    [InlineData(Ifupdown)]
+    [InlineData(Netplan)]
+    public void SetNetworkSettingsFailsWhenTheFileCannotBeWritten(string path)
+    {
+      WriteEth0(path, false);
+      var manager = new NetworkInterfaceManager(Create(path));
+      // A directory where the file manager writes makes the write fail.
+      var blocker = path == Dhcpcd ? path + ".tmp" : path;
+      File.Delete(blocker);
+      Directory.CreateDirectory(blocker);
+      try
+      {
+        Assert.False(manager.SetNetworkSettings(_hosts.Interface, null, false, NewAddress, Mask, IPAddress.Any));
+      }
+      finally
+      {
+        Directory.Delete(blocker);
+      }
     }
 
     [Fact]
@@ -122,7 +147,8 @@ namespace DeviceDiscovery.Tests
       Write(Dhcpcd, "interface eth1", "static routers=198.51.100.254", "",
             "interface eth2", "static ip_address=198.51.100.2/24", "static routers=gateway", "",
             "interface eth3", "static ip_address=198.51.100.3/x", "",
-            "interface eth4", "static ip_address=198.51.100.4/24", "static domain_name_servers=198.51.100.53", "");
+            "interface eth4", "static ip_address=198.51.100.4/24", "static domain_name_servers=198.51.100.53 198.51.100.54", "",
+            "interface eth5", "static ip_address=198.51.100.5", "");
 
       var manager = new DhcpcdpConfigurationFileManager();
 
@@ -153,12 +179,13 @@ namespace DeviceDiscovery.Tests
     {
       Write(Netplan, "network:", "  version: 2", "  ethernets:",
             "    eth0:", "      dhcp4: yes", "    eth1:", "      dhcp4: no", "      addresses: [192.0.2.1/24]", "      gateway4: 192.0.2.254",
-            "    eth2:", "      dhcp4: no", "      addresses: [not-an-address/24]", "    eth3:", "      dhcp4: yes");
+            "    eth2:", "      dhcp4: true", "    eth3:", "      dhcp4: no", "      addresses: [not-an-address/24]", "    eth4:", "      dhcp4: yes");
 
       var manager = new NetplanNetworkConfigurationFileManager();
 
-      Assert.Equal(new[] { "eth0", "eth1" }, manager.InterfaceDefinitions.Select(p => p.Name));
+      Assert.Equal(new[] { "eth0", "eth1", "eth2" }, manager.InterfaceDefinitions.Select(p => p.Name));
       Assert.Equal("192.0.2.254", Definition(manager, "eth1").DefaultGateway.ToString());
+      Assert.True(Definition(manager, "eth2").IsDhcpEnabled);
     }
 
     [Fact]

@@ -38,8 +38,10 @@ namespace Cognex.DataMan.CogNamer
         StartInfo = startInfo
       };
       process.Start();
+      // Standard error is read alongside, so a child that fills either pipe cannot block.
+      var errorOutputTask = process.StandardError.ReadToEndAsync();
       var standardOutput = process.StandardOutput.ReadToEnd();
-      var errorOutput = process.StandardError.ReadToEnd();
+      var errorOutput = errorOutputTask.Result;
       process.WaitForExit();
       exitCode = process.ExitCode;
       process.Close();
@@ -84,6 +86,9 @@ namespace Cognex.DataMan.CogNamer
         process.Dispose();
       };
       process.Start();
+      // The output is read and dropped, so the child never blocks on a full pipe.
+      process.BeginOutputReadLine();
+      process.BeginErrorReadLine();
       return;
     }
   }

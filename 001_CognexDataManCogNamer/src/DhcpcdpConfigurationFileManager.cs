@@ -55,16 +55,25 @@ namespace Cognex.DataMan.CogNamer
         {
             var orgLines = File.ReadAllLines(_interfacesFileName);
             var sb = new StringBuilder();
+            var inEthSection = false;
 
             foreach (var line in orgLines)
             {
-                // Everything from the first "interface" line onward is dropped and regenerated, so
-                // any global settings placed after an interface section are lost on save.
-                if (line.StartsWith("interface"))
+                // The eth sections, each up to its first empty line as GetInterfaces reads them,
+                // are dropped and regenerated below; all other lines are kept.
+                if (line.StartsWith("interface eth"))
                 {
-                    break;
+                    inEthSection = true;
                 }
-                sb.AppendLine(line);
+                else if (inEthSection && string.IsNullOrEmpty(line))
+                {
+                    inEthSection = false;
+                    continue;
+                }
+                if (!inEthSection)
+                {
+                    sb.AppendLine(line);
+                }
             }
 
             foreach (var iface in _interfaces)
@@ -103,8 +112,9 @@ namespace Cognex.DataMan.CogNamer
             }
             catch (Exception e)
             {
-                // Errors are logged and swallowed, so callers cannot tell that the save failed.
+                // Errors are logged and passed on, so callers can tell that the save failed.
                 _logger.Error("Save", $"Error saving /etc/dhcpcd.conf: {e.Message}");
+                throw;
             }
         }
 
@@ -122,8 +132,8 @@ namespace Cognex.DataMan.CogNamer
                 string line;
                 while ((line = reader.ReadLine()) != null)
                 {
-                    // Only eth sections are parsed; sections for other interfaces are neither read
-                    // nor written back by Save.
+                    // Only eth sections are parsed; Save keeps sections for other interfaces as
+                    // they are.
                     if (line.StartsWith("interface eth"))
                     {
                         var section = ParseInterfaceSection(line, reader);
@@ -172,9 +182,8 @@ namespace Cognex.DataMan.CogNamer
                         var kvp2 = kvp[1].Split(new char[] { '=' }, 2);
                         if(kvp2.Length == 2)
                         {
-                            // A repeated key throws from Dictionary.Add, which aborts construction
-                            // rather than skipping the section.
-                            lines.Add(kvp2[0], kvp2[1]);
+                            // A repeated key keeps its last value.
+                            lines[kvp2[0]] = kvp2[1];
                         }
                     }
                 }
@@ -189,7 +198,8 @@ namespace Cognex.DataMan.CogNamer
                 return null;
             }
             var addressWithCidr = lines["ip_address"].Split(new char[] { '/' });
-            if (!IPAddress.TryParse(addressWithCidr[0], out var address) ||
+            if (addressWithCidr.Length != 2 ||
+                !IPAddress.TryParse(addressWithCidr[0], out var address) ||
                 !int.TryParse(addressWithCidr[1], out var cidr))
             {
                 _logger.Error("ParseInterfaceSection: ip_address setting has invalid format (" + lines["ip_address"] + ") for " + nicName + " (" + nicName + ")! Skipping section.");
@@ -208,11 +218,11 @@ namespace Cognex.DataMan.CogNamer
             }
 
             //
-            // Detect the nameserver
+            // Detect the nameserver; of a space-separated list, the first is taken
             //
             var nameserver = IPAddress.Any;
             if (lines.Any(p => p.Key == "domain_name_servers") &&
-                !IPAddress.TryParse(lines["domain_name_servers"], out nameserver))
+                !IPAddress.TryParse(lines["domain_name_servers"].Split(' ')[0], out nameserver))
             {
                 _logger.Error("ParseInterfaceSection: Optional setting 'domain_name_servers' for " + nicName + " is not parsable (" + lines["domain_name_servers"] + ")! Skipping section.");
                 return null;

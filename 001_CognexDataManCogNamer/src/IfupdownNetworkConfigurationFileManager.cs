@@ -60,11 +60,12 @@ namespace Cognex.DataMan.CogNamer
             sb.AppendLine("# Ethernet interfaces");
             foreach(var iface in _interfaces)
             {
-                // One invalid port aborts the whole save, leaving the file on disk unchanged.
+                // One invalid port aborts the whole save with an exception, leaving the file on
+                // disk unchanged.
                 if (!IsGatewayAddressValid(iface))
                 {
                     _logger.Error($"Interface {iface.Name} is not valid. IP address or gateway are may not match the netmask.");
-                    return;
+                    throw new InvalidOperationException($"Interface {iface.Name} is not valid.");
                 }
 
                 sb.AppendLine("auto " + iface.Name);
@@ -104,8 +105,9 @@ namespace Cognex.DataMan.CogNamer
             }
             catch(Exception e)
             {
-                // Failures are only logged; the caller is not told.
+                // Failures are logged and passed on to the caller.
                 _logger.Error("Save", $"Error saving /etc/network/interfaces: {e.Message}");
+                throw;
             }
         }
 
@@ -176,9 +178,8 @@ namespace Cognex.DataMan.CogNamer
 
         private NetworkInterfaceDefinition ParseDhcpInterfaceSection(string line, StreamReader reader)
         {
-            // Assumes a four-character name after "iface " such as "eth0"; names like "eth10"
-            // would be cut short.
-            var interfaceName = line.Substring(6, 4);
+            // The name is the word after "iface ", such as "eth0" or "eth10".
+            var interfaceName = line.Substring(6).Split(' ')[0];
 
             // DHCP configurations currently do not have any settings that we need to preserve, 
             // so the lines of the section are skipped
@@ -197,7 +198,7 @@ namespace Cognex.DataMan.CogNamer
 
         private NetworkInterfaceDefinition ParseStaticInterfaceSection(string line, StreamReader reader)
         {
-            var interfaceName = line.Substring(6, 4);
+            var interfaceName = line.Substring(6).Split(' ')[0];
 
             // Get a list of settings that the /etc/network/interfaces file has has for this interface
             var lines = new Dictionary<string, string>();

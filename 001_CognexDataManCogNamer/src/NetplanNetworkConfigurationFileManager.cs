@@ -66,12 +66,12 @@ namespace Cognex.DataMan.CogNamer
 
             foreach (var iface in _interfaces)
             {
-                // One port whose address and gateway do not fit the mask aborts the whole save and
-                // leaves the file as it was.
+                // One port whose address and gateway do not fit the mask aborts the whole save with
+                // an exception and leaves the file as it was.
                 if(!IsGatewayAddressValid(iface))
                 {
                     _logger.Error($"Interface {iface.Name} is not valid. IP address or gateway are may not match the netmask.");
-                    return;
+                    throw new InvalidOperationException($"Interface {iface.Name} is not valid.");
                 }
 
                 sb.AppendLine("    " + iface.Name + ":");
@@ -105,6 +105,7 @@ namespace Cognex.DataMan.CogNamer
             catch(Exception e)
             {
                 _logger.Error("Save", $"Error saving /etc/netplan/01-netcfg.yaml: {e.Message}");
+                throw;
             }
         }
 
@@ -151,9 +152,9 @@ namespace Cognex.DataMan.CogNamer
                 foreach (var entry in yamlConfig.Network.Ethernets)
                 {
                     var interfaceName = entry.Key as string;
-                    // Only the exact string "yes" counts as DHCP; any other value, or none, is
-                    // read as static.
-                    if (entry.Value.Dhcp4 == "yes")
+                    // Only the exact strings "yes" and "true" count as DHCP; any other value, or
+                    // none, is read as static.
+                    if (entry.Value.Dhcp4 == "yes" || entry.Value.Dhcp4 == "true")
                     {
                         result.Add(new NetworkInterfaceDefinition()
                         {

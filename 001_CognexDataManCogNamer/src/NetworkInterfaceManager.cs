@@ -28,6 +28,11 @@ namespace Cognex.DataMan.CogNamer
     // when we try to compare the current interface list to see if there are any changes.
     private List<NetworkInterfaceInfo> _lastAvailableInterfaces = new List<NetworkInterfaceInfo>();
     /// <summary>
+    /// Guards the comparison against _lastAvailableInterfaces, which the scanner thread and the
+    /// NetworkChange callbacks may run at the same moment.
+    /// </summary>
+    private readonly object _interfacesLock = new object();
+    /// <summary>
     /// May be null, meaning network configuration is unsupported; definitions are then treated as
     /// empty.
     /// </summary>
@@ -253,7 +258,7 @@ namespace Cognex.DataMan.CogNamer
       List<NetworkInterfaceInfo> removedInterfaces = new List<NetworkInterfaceInfo>();
 
       // Events are raised after this block, so handlers run outside the lock.
-      lock (_availableInterfaces)
+      lock (_interfacesLock)
       {
         // Search for any interfaces that have become unavailable and remove them from the current interface list
         foreach (var unavailableInterface in _lastAvailableInterfaces.Where(p => !IsInterfaceConnected(p)).ToArray())
