@@ -129,6 +129,20 @@ namespace DeviceDiscovery.Tests
     }
 
     [Fact]
+    public void ServerStartedAgainAfterStopGetsTheHello()
+    {
+      using (var server = new CogNamerServer(new SocketLayer(TestHosts.Port, new NetworkInterfaceManager(null), true), new PacketProcessorManager()))
+      {
+        server.Start();
+        server.Stop();
+        server.Start();
+
+        var hello = server.BroadcastIdentifyPacket(_hosts.Interface, false, null, _hosts.ExampleMac);
+        Assert.Equal(CommandType.Hello, hello.Packet.Command);
+      }
+    }
+
+    [Fact]
     public void BroadcastBeforeStartTimesOutAtOnce()
     {
       using (var server = new CogNamerServer(new SocketLayer(TestHosts.Port + 1, new NetworkInterfaceManager(null), true), new PacketProcessorManager()))

@@ -23,10 +23,10 @@ namespace Cognex.DataMan.CogNamer
         private readonly ISocketLayer _socketLayer;
         private readonly IPacketProcessorManager _packetProcessorManager;
 
-        private readonly Thread _packetDispatcherThread;
+        private Thread _packetDispatcherThread;
         private readonly ConcurrentQueue<PacketInfo> _packetsToDispatch;
         private readonly AutoResetEvent _packetAddedToDispatchQueue;
-        private readonly CancellationTokenSource _dispatchThreadCancellationSource;
+        private CancellationTokenSource _dispatchThreadCancellationSource;
         private int _running;
 
         private readonly ILogger _logger = CogNamerEnvironment.Logger.ForType<CogNamerServer>();
@@ -55,14 +55,6 @@ namespace Cognex.DataMan.CogNamer
             _packetsToDispatch = new ConcurrentQueue<PacketInfo>();
             _packetAddedToDispatchQueue = new AutoResetEvent(false);
 
-            _dispatchThreadCancellationSource = new CancellationTokenSource();
-
-            _packetDispatcherThread = new Thread(PacketDispatcherThread)
-                                      {
-                                          Name = "CogNamerServer Event Dispatcher",
-                                          IsBackground = true,
-                                      };
-
             IgnorePacketsFromLocalhost = true;
         }
         #endregion
@@ -89,6 +81,14 @@ namespace Cognex.DataMan.CogNamer
                 _socketLayer.PacketArrived += SocketLayer_PacketArrived;
                 _socketLayer.NetworkInterfacesChanged += SocketLayer_NetworkInterfacesChanged;
                 _socketLayer.Start();
+                // A thread and token of their own for each Start, since Stop ends and cancels them.
+                _dispatchThreadCancellationSource = new CancellationTokenSource();
+
+                _packetDispatcherThread = new Thread(PacketDispatcherThread)
+                                          {
+                                              Name = "CogNamerServer Event Dispatcher",
+                                              IsBackground = true,
+                                          };
                 _packetDispatcherThread.Start();
             }
         }
@@ -931,14 +931,12 @@ namespace Cognex.DataMan.CogNamer
         #region Event raisers and dispatcher
         private void OnPacketArrived(object sender, CogNamerPacketArrivedEventArgs args)
         {
-            if(PacketArrived != null)
-                PacketArrived(sender, args);
+            PacketArrived?.Invoke(sender, args);
         }
 
         private void OnNetworkInterfacesChanged(object sender, NetworkInterfacesChangedEventArgs args)
         {
-            if (NetworkInterfacesChanged != null)
-                NetworkInterfacesChanged(sender, args);
+            NetworkInterfacesChanged?.Invoke(sender, args);
         }
         #endregion
 

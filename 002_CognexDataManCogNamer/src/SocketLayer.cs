@@ -72,7 +72,9 @@ namespace Cognex.DataMan.CogNamer
             {
 				_logger.Info("Cleaning up.");
 				_networkInterfaceManager.Stop();
-				CleanupListenerSockets();
+				// Taken with the interface-change handler, so the two never clean up together.
+				lock (_perNetworkInterfaceSockets)
+					CleanupListenerSockets();
 			}
         }
 
@@ -201,16 +203,19 @@ namespace Cognex.DataMan.CogNamer
         private void NetworkInterfaceManager_NetworkInterfacesChanged(object sender, NetworkInterfacesChangedEventArgs e)
         {
             // Interface changes are ignored while stopped; Start builds the sockets from the
-            // current interfaces.
-            if (_running == 0)
-                return;
+            // current interfaces. The check and the rebuild hold the lock that Stop takes.
+            lock (_perNetworkInterfaceSockets)
+            {
+                if (_running == 0)
+                    return;
 
-			_logger.Info($"Network interfaces changed (new: {e.NewInterfaces?.Count()}; removed: {e.RemovedInterfaces?.Count()}) Recreating listener sockets.");
+                _logger.Info($"Network interfaces changed (new: {e.NewInterfaces?.Count()}; removed: {e.RemovedInterfaces?.Count()}) Recreating listener sockets.");
 
-            // Cleanup joins the old listener thread before a new one starts, so only one thread
-            // ever reads the sockets.
-            CleanupListenerSockets();
-            RecreateListenerSockets();
+                // Cleanup joins the old listener thread before a new one starts, so only one thread
+                // ever reads the sockets.
+                CleanupListenerSockets();
+                RecreateListenerSockets();
+            }
 
             // Subscribers are notified only after the new sockets and listener thread are in
             // place.
@@ -224,14 +229,12 @@ namespace Cognex.DataMan.CogNamer
 
 		private void OnNetworkInterfacesChanged(object sender, NetworkInterfacesChangedEventArgs args)
 		{
-			if (NetworkInterfacesChanged != null)
-                NetworkInterfacesChanged(sender, args);
+			NetworkInterfacesChanged?.Invoke(sender, args);
 		}
 
 		private void OnPacketArrived(object sender, CogNamerPacketArrivedEventArgs args)
         {
-            if (PacketArrived != null)
-                PacketArrived(sender, args);
+            PacketArrived?.Invoke(sender, args);
         }
 
 		private void ListenerThread()
@@ -276,8 +279,7 @@ namespace Cognex.DataMan.CogNamer
 				catch (Exception ex)
 				{
 					_logger.Error("Error occured while listening on socket: " + ex.Message);
-					// Any other error stops this thread until the sockets are next rebuilt.
-					break;
+					// Any other error, such as one bad datagram, is logged and listening goes on.
 				}
 			}
 
@@ -410,9 +412,10 @@ namespace Cognex.DataMan.CogNamer
 			// Ten tries 200 ms apart take about two seconds before giving up with null.
 			for (int i = 0; i < MaxRetries; i++)
 			{
+				Socket xSocket = null;
 				try
 				{
-					var xSocket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+					xSocket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
 
 					xSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, /*optionValue:*/ true);
 					xSocket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.PacketInformation, /*optionValue:*/ true);
@@ -426,7 +429,8 @@ namespace Cognex.DataMan.CogNamer
 				}
 				catch (Exception)
 				{
-					// ignore, and retry...
+					// close the failed socket, and retry...
+					xSocket?.Close();
 				}
 				// wait for a bit...
 				Thread.Sleep(200);
@@ -442,9 +446,10 @@ namespace Cognex.DataMan.CogNamer
 				const int MaxRetries = 10;
 				for (int i = 0; i < MaxRetries; i++)
 				{
+					Socket anyAddrSocket = null;
 					try
 					{
-						var anyAddrSocket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+						anyAddrSocket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
 
                         if (!CogNamerEnvironment.RunningOnLinux)
                         {
@@ -462,7 +467,8 @@ namespace Cognex.DataMan.CogNamer
 					}
 					catch (Exception)
 					{
-						// ignore, and retry...
+						// close the failed socket, and retry...
+						anyAddrSocket?.Close();
 					}
 					// wait for a bit...
 					Thread.Sleep(200);
@@ -478,9 +484,10 @@ namespace Cognex.DataMan.CogNamer
 			const int MaxRetries = 10;
 			for (int i = 0; i < MaxRetries; i++)
 			{
+				Socket nicSocket = null;
 				try
 				{
-					var nicSocket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+					nicSocket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
 
 					if (!CogNamerEnvironment.RunningOnLinux)
 					{
@@ -502,7 +509,8 @@ namespace Cognex.DataMan.CogNamer
 				}
 				catch (Exception)
 				{
-					// ignore, and retry...
+					// close the failed socket, and retry...
+					nicSocket?.Close();
 				}
 				// wait for a bit...
 				Thread.Sleep(200);
@@ -541,7 +549,8 @@ namespace Cognex.DataMan.CogNamer
             if (targetIP.Equals(IPAddress.None))
                 return AddressingType.PhysicalBroadcast;
 
-            if (targetIP.GetAddressBytes().Any(p => p == 0xff))
+            // A subnet broadcast address ends in 255; an inner 255 may stand in a unicast address.
+            if (targetIP.GetAddressBytes().Last() == 0xff)
                 return AddressingType.LogicalBroadcast;
             
             return AddressingType.Unicast;
