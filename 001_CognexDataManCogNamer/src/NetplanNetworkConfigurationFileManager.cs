@@ -29,6 +29,11 @@ namespace Cognex.DataMan.CogNamer
         /// </summary>
         private readonly List<NetworkInterfaceDefinition> _interfaces = new List<NetworkInterfaceDefinition>();
 
+        /// <summary>
+        /// True when the file could not be read whole, so that Save does not drop the ports it missed.
+        /// </summary>
+        private bool _readFailed;
+
         /// <inheritdoc />
         public IEnumerable<NetworkInterfaceDefinition> InterfaceDefinitions
         {
@@ -56,6 +61,11 @@ namespace Cognex.DataMan.CogNamer
         /// <inheritdoc />
         public void Save()
         {
+            if (_readFailed)
+            {
+                throw new InvalidOperationException($"{_interfacesFileName} was not read whole and is left as it is.");
+            }
+
             var sb = new StringBuilder();
             sb.AppendLine("network:");
             sb.AppendLine("  version: 2");
@@ -147,7 +157,7 @@ namespace Cognex.DataMan.CogNamer
 
                 var yamlContents = File.ReadAllText(_interfacesFileName);
                 // Any parse failure, such as a missing file, a missing ethernets key or a bad
-                // address, is caught below and yields an empty or partial list.
+                // address, is caught below and yields an empty or partial list that Save refuses.
                 var yamlConfig = deserializer.Deserialize<YamlNetwork>(yamlContents);
                 foreach (var entry in yamlConfig.Network.Ethernets)
                 {
@@ -189,6 +199,7 @@ namespace Cognex.DataMan.CogNamer
             catch (Exception e)
             {
                 _logger.Error(e, "Error reading /etc/netplan/01-netcfg.yaml: " + e.Message);
+                _readFailed = true;
             }
 
             return result;
