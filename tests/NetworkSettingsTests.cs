@@ -35,7 +35,7 @@ namespace DeviceDiscovery.Tests
 
     private static INetworkConfigurationFileManager Create(string path) => path switch
     {
-      Dhcpcd => new DhcpcdpConfigurationFileManager(),
+      Dhcpcd => new DhcpcdConfigurationFileManager(),
       Ifupdown => new IfupdownNetworkConfigurationFileManager(),
       _ => new NetplanNetworkConfigurationFileManager(),
     };
@@ -65,7 +65,7 @@ namespace DeviceDiscovery.Tests
       foreach (var dhcp in new[] { true, false })
       {
         WriteEth0(Dhcpcd, dhcp);
-        var available = new NetworkInterfaceManager(new DhcpcdpConfigurationFileManager()).AvailableInterfaces.ToList();
+        var available = new NetworkInterfaceManager(new DhcpcdConfigurationFileManager()).AvailableInterfaces.ToList();
 
         var eth0 = Assert.Single(available);
         Assert.Equal(("eth0", TestHosts.Env("TEST_HOST_ADDRESS1"), "255.255.255.0"), (eth0.Name, eth0.IpAddress.ToString(), eth0.SubnetMask.ToString()));
@@ -150,7 +150,7 @@ namespace DeviceDiscovery.Tests
             "interface eth4", "static ip_address=198.51.100.4/24", "static domain_name_servers=198.51.100.53 198.51.100.54", "",
             "interface eth5", "static ip_address=198.51.100.5", "");
 
-      var manager = new DhcpcdpConfigurationFileManager();
+      var manager = new DhcpcdConfigurationFileManager();
 
       Assert.Equal(new[] { "eth4", "eth0" }, manager.InterfaceDefinitions.Select(p => p.Name));
       Assert.Equal("198.51.100.53", Definition(manager, "eth4").NameServer.ToString());

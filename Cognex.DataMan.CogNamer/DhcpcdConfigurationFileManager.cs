@@ -12,12 +12,12 @@ namespace Cognex.DataMan.CogNamer
     /// Manages the interface sections of /etc/dhcpcd.conf; only eth* ports are tracked, and any eth
     /// port the system reports but the file lacks is treated as DHCP.
     /// </summary>
-    public class DhcpcdpConfigurationFileManager : INetworkConfigurationFileManager
+    public class DhcpcdConfigurationFileManager : INetworkConfigurationFileManager
     {
         /// <summary>
         /// The Logger instance for this class.
         /// </summary>
-        private readonly Logging.ILogger _logger = CogNamerEnvironment.Logger.ForType<DhcpcdpConfigurationFileManager>();
+        private readonly Logging.ILogger _logger = CogNamerEnvironment.Logger.ForType<DhcpcdConfigurationFileManager>();
 
         /// <summary>
         /// The path to the network interface configuration file.
@@ -41,9 +41,9 @@ namespace Cognex.DataMan.CogNamer
         }
 
         /// <summary>
-        /// Creates a new DhcpcdpConfigurationFileManager object.
+        /// Creates a new DhcpcdConfigurationFileManager object.
         /// </summary>
-        public DhcpcdpConfigurationFileManager()
+        public DhcpcdConfigurationFileManager()
         {
             // The file is read once here, so changes made to it on disk after construction are not
             // seen, and Save overwrites them.
