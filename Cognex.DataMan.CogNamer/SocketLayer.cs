@@ -175,15 +175,15 @@ namespace Cognex.DataMan.CogNamer
                 }
                 else
                 {
-                    using (var xSocket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
+                    using (var windowsSocket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
                     {
-                        xSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, /*optionValue:*/ true);
-                        xSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, /*optionValue:*/ true);
+                        windowsSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, /*optionValue:*/ true);
+                        windowsSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, /*optionValue:*/ true);
                         // On Windows, DontRoute is set as a socket option as well as passed as a
                         // send flag.
-                        xSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.DontRoute, /*optionValue:*/ true);
-                        xSocket.Bind(new IPEndPoint(targetInterface.IpAddress, Port));
-                        xSocket.SendTo(packetBytes, SocketFlags.DontRoute, targetEndPoint);
+                        windowsSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.DontRoute, /*optionValue:*/ true);
+                        windowsSocket.Bind(new IPEndPoint(targetInterface.IpAddress, Port));
+                        windowsSocket.SendTo(packetBytes, SocketFlags.DontRoute, targetEndPoint);
                     }
                 }
             }
@@ -341,7 +341,7 @@ namespace Cognex.DataMan.CogNamer
 			_logger.Info("Creating and setting up listener sockets...");
 			// This socket binds an ephemeral port on all addresses; replies to unicast sends come
 			// back here and are read by the listener thread.
-			_unicastSendReceiveSocket = CreateUnicastSendRecieveSocket();
+			_unicastSendReceiveSocket = CreateUnicastSendReceiveSocket();
             // This returns null on Windows, so there reception on Port relies on the per-interface
             // sockets.
             _anyAddrListenerSocket = CreateAnyAddressListenerSocket();
@@ -406,31 +406,31 @@ namespace Cognex.DataMan.CogNamer
 			_listenThread = null;
 		}
 
-		private Socket CreateUnicastSendRecieveSocket()
+		private Socket CreateUnicastSendReceiveSocket()
         {
 			const int MaxRetries = 10;
 			// Ten tries 200 ms apart take about two seconds before giving up with null.
 			for (int i = 0; i < MaxRetries; i++)
 			{
-				Socket xSocket = null;
+				Socket unicastSocket = null;
 				try
 				{
-					xSocket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+					unicastSocket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
 
-					xSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, /*optionValue:*/ true);
-					xSocket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.PacketInformation, /*optionValue:*/ true);
-					xSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveBuffer, _receiveBufferLength);
+					unicastSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, /*optionValue:*/ true);
+					unicastSocket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.PacketInformation, /*optionValue:*/ true);
+					unicastSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveBuffer, _receiveBufferLength);
 
-					ConfigureUdpResetConnectionOption(xSocket);
+					ConfigureUdpResetConnectionOption(unicastSocket);
 
-					xSocket.Bind(new IPEndPoint(IPAddress.Any, 0));
+					unicastSocket.Bind(new IPEndPoint(IPAddress.Any, 0));
 
-					return xSocket;
+					return unicastSocket;
 				}
 				catch (Exception)
 				{
 					// close the failed socket, and retry...
-					xSocket?.Close();
+					unicastSocket?.Close();
 				}
 				// wait for a bit...
 				Thread.Sleep(200);
@@ -533,9 +533,8 @@ namespace Cognex.DataMan.CogNamer
 					// The input is one byte of 0 (false), which turns the reset reporting off; no
 					// output buffer is needed.
 					var udpConnResetEnable = new byte[] { Convert.ToByte(false) };
-					byte[] udpConnResetDisable = null;
 
-					socket.IOControl(SIO_UDP_CONNRESET, udpConnResetEnable, udpConnResetDisable);
+					socket.IOControl(SIO_UDP_CONNRESET, udpConnResetEnable, null);
 				}
 				catch
 				{
