@@ -271,8 +271,7 @@ namespace Cognex.DataMan.CogNamer
                                             targetDeviceIP,
                                             requestBroadcastResponse));
 
-                var sent = false;
-                sent = _socketLayer.SendUnicastPacket(packet, new IPEndPoint(targetDeviceIP, _socketLayer.Port));
+                var sent = _socketLayer.SendUnicastPacket(packet, new IPEndPoint(targetDeviceIP, _socketLayer.Port));
 
                 if (waitForResponse)
                 {
@@ -641,27 +640,18 @@ namespace Cognex.DataMan.CogNamer
         {
             var packet = new CogNamerPacket(commandType, FlagType.None, errorCode);
             var senderEndPoint = new IPEndPoint(0, 0);
-            var interfaceInfoId = "DummyID";
-            var interfaceInfoIndex = 0;
-            var interfaceInfoName = "DummyName";
-            var interfaceInfoIpAddress = IPAddress.None;
-            var interfaceInfoMac = new PhysicalAddress(new byte[6]);
-
-            var firstInfoInterfaceIsDhcp = false;
-            var firstOneInfoDomain = "DummyDomain";
-            var interfaceInfoSubnetMask = IPAddress.None;
 
             var interfaceInfo = new NetworkInterfaceInfo(
-                interfaceInfoIndex,
-                interfaceInfoId,
-                interfaceInfoName,
-                interfaceInfoIpAddress,
-                interfaceInfoIpAddress,
-                interfaceInfoMac,
-                firstInfoInterfaceIsDhcp,
-                interfaceInfoSubnetMask,
-                interfaceInfoIpAddress,
-                firstOneInfoDomain);
+                index: 0,
+                id: "DummyID",
+                name: "DummyName",
+                ipAddress: IPAddress.None,
+                subnetMask: IPAddress.None,
+                macAddress: new PhysicalAddress(new byte[6]),
+                isDhcpEnabled: false,
+                dnsServer: IPAddress.None,
+                gateway: IPAddress.None,
+                domain: "DummyDomain");
 
             return new PacketInfo(packet, AddressingType.Unicast, senderEndPoint, interfaceInfo);
         }
