@@ -81,7 +81,6 @@ namespace Cognex.DataMan.CogNamer
       };
       process.Exited += (sender, e) =>
       {
-        int exitCode = process.ExitCode;
         process.Close();
         process.Dispose();
       };
@@ -89,7 +88,6 @@ namespace Cognex.DataMan.CogNamer
       // The output is read and dropped, so the child never blocks on a full pipe.
       process.BeginOutputReadLine();
       process.BeginErrorReadLine();
-      return;
     }
   }
 }

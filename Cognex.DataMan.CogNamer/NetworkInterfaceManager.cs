@@ -114,8 +114,7 @@ namespace Cognex.DataMan.CogNamer
       // apply it to the running system.
       System.IO.File.WriteAllText("/etc/hostname", hostName);
 
-      int returnCode;
-      _logger.Debug(CommandExecutionUtils.RunProcess("/bin/hostname", "-F /etc/hostname", out returnCode));
+      _logger.Debug(CommandExecutionUtils.RunProcess("/bin/hostname", "-F /etc/hostname", out _));
     }
 
     /// <summary>

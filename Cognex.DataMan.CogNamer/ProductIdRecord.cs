@@ -59,14 +59,10 @@ namespace Cognex.DataMan.CogNamer
     public override void Serialize(MemoryStream output)
     {
       var payload = new byte[4];
-      const Int32 offset_0 = 0;
-      const Int32 offset_8 = 8;
-      const Int32 offset_16 = 16;
-      const Int32 offset_24 = 24;
-      payload[0] = (byte)((ProductId >> offset_0) & 0xFF);
-      payload[1] = (byte)((ProductId >> offset_8) & 0xFF);
-      payload[2] = (byte)((ProductId >> offset_16) & 0xFF);
-      payload[3] = (byte)((ProductId >> offset_24) & 0xFF);
+      payload[0] = (byte)(ProductId & 0xFF);
+      payload[1] = (byte)((ProductId >> 8) & 0xFF);
+      payload[2] = (byte)((ProductId >> 16) & 0xFF);
+      payload[3] = (byte)((ProductId >> 24) & 0xFF);
       CogNamerRecord.Serialize(Type, payload, output);
     }
 
@@ -75,7 +71,7 @@ namespace Cognex.DataMan.CogNamer
     {
         StringBuilder sb = new StringBuilder(500);
         sb.AppendFormat("ProductIdRecord={{");
-        sb.AppendFormat("ProductId={0}", ProductId.ToString());
+        sb.AppendFormat("ProductId={0}", ProductId);
         sb.AppendFormat("}}");
         return sb.ToString();
     }
