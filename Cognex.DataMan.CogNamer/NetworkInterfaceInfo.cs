@@ -141,14 +141,14 @@ namespace Cognex.DataMan.CogNamer
     /// <returns>Subnet's broadcast address.</returns>
     public IPAddress GetSubnetBroadcastAddress()
     {
-      byte[] ipAdressBytes = IpAddress.GetAddressBytes();
+      byte[] ipAddressBytes = IpAddress.GetAddressBytes();
       byte[] subnetMaskBytes = SubnetMask.GetAddressBytes();
 
       byte[] broadcastBytes = new byte[4];
 
       for (int i = 0; i < 4; i++)
       {
-        broadcastBytes[i] = (byte)(ipAdressBytes[i] & (subnetMaskBytes[i]) | 255 & ~subnetMaskBytes[i]);
+        broadcastBytes[i] = (byte)(ipAddressBytes[i] & (subnetMaskBytes[i]) | 255 & ~subnetMaskBytes[i]);
       }
 
       return new IPAddress(broadcastBytes);
@@ -161,7 +161,7 @@ namespace Cognex.DataMan.CogNamer
     /// <returns>List of supported interfaces.</returns>
     public static List<NetworkInterfaceInfo> GetSupportedInterfaces(IEnumerable<NetworkInterfaceDefinition> networkInterfaceDefinitions)
     {
-      List<NetworkInterfaceInfo> getSupportedInterfaces = new List<NetworkInterfaceInfo>();
+      List<NetworkInterfaceInfo> supportedInterfaces = new List<NetworkInterfaceInfo>();
       // Returns a fresh list on every call; it may be empty. Filters run cheapest first, and the
       // IPv4 address check guarantees the constructor's First call finds a match.
       NetworkInterface[] networkInterfaces = NetworkInterface.GetAllNetworkInterfaces();
@@ -210,10 +210,10 @@ namespace Cognex.DataMan.CogNamer
         // first one wins.
         var networkInterfaceDefinition = networkInterfaceDefinitions?.FirstOrDefault((x) => x.Name == iface.Name);
         var item = new NetworkInterfaceInfo(iface, networkInterfaceDefinition);
-        getSupportedInterfaces.Add(item);
+        supportedInterfaces.Add(item);
       }
 
-      return getSupportedInterfaces;
+      return supportedInterfaces;
     }
 
     /// <summary>
