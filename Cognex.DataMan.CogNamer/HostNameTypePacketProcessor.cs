@@ -8,7 +8,7 @@ namespace Cognex.DataMan.CogNamer
     /// Helper packet processor for sending a command packet and receiving the response packet.
     /// Matching is based on host name.
     /// </summary>
-    public partial class HostNameTypePacketProcessor : IPacketProcessor
+    public class HostNameTypePacketProcessor : IPacketProcessor
     {
         /// <summary>
         /// Deadline as a Stopwatch timestamp, fixed once at construction, so the timeout counts

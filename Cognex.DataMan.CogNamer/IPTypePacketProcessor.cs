@@ -9,7 +9,7 @@ namespace Cognex.DataMan.CogNamer
     /// Helper packet processor for sending a command packet and receiving the response packet.
     /// Matching is based on IP address.
     /// </summary>
-    public partial class IPTypePacketProcessor : IPacketProcessor
+    public class IPTypePacketProcessor : IPacketProcessor
     {
         /// <summary>
         /// Deadline as a Stopwatch timestamp, fixed at construction.

@@ -9,7 +9,7 @@ namespace Cognex.DataMan.CogNamer
     /// Helper packet processor for sending a command packet and receiving the response packet.
     /// Matching is based on MAC address.
     /// </summary>
-    public partial class MacTypePacketProcessor : IPacketProcessor
+    public class MacTypePacketProcessor : IPacketProcessor
     {
         /// <summary>
         /// Deadline as a Stopwatch timestamp, taken when the processor is built, not when its
