@@ -176,14 +176,14 @@ namespace Cognex.DataMan.CogNamer
                 line = reader.ReadLine();
                 if (line != null && line.StartsWith("static "))
                 {
-                    var kvp = line.Split(new char[] { ' ' }, 2);
-                    if(kvp.Length == 2)
+                    var staticAndSetting = line.Split(new char[] { ' ' }, 2);
+                    if(staticAndSetting.Length == 2)
                     {
-                        var kvp2 = kvp[1].Split(new char[] { '=' }, 2);
-                        if(kvp2.Length == 2)
+                        var kvp = staticAndSetting[1].Split(new char[] { '=' }, 2);
+                        if(kvp.Length == 2)
                         {
                             // A repeated key keeps its last value.
-                            lines[kvp2[0]] = kvp2[1];
+                            lines[kvp[0]] = kvp[1];
                         }
                     }
                 }
